@@ -125,7 +125,7 @@ class Program
       throw new Exception(
         "[input=xxx] type=epson|zebra" +
         " {[output=xxx] | [printer=xxx] | [tcp=ip:port] }" +
-        " [opencashdrawer] [partialcut=n] [fullcut=n] [x=xoffset] [y=yoffset] [r=rotatefliptype] [threshold=0..255]");
+        " [opencashdrawer] [partialcut=n] [fullcut=n] [x=xoffset] [y=yoffset] [rotate=rotatefliptype] [threshold=0..255]");
     }
 
 
