@@ -101,9 +101,10 @@ public class JobTests
   static void AssertDrawerPulses(byte[] output, int start)
   {
     Assert.Equal(start + 20, output.Length);
-    foreach (var (pulse, pin) in new[] { 0, 0, 1, 1 }.Select((pin, i) => (i, pin)))
+    // Pin 2 (m = 0) twice, then pin 5 (m = 1) twice.
+    for (var pulse = 0; pulse < 4; ++pulse)
     {
-      Assert.Equal(new byte[] { 0x1B, 0x70, (byte)pin }, output[(start + pulse * 5)..(start + pulse * 5 + 3)]);
+      Assert.Equal(new byte[] { 0x1B, 0x70, (byte)(pulse / 2) }, output[(start + pulse * 5)..(start + pulse * 5 + 3)]);
     }
   }
 
