@@ -7,8 +7,12 @@ namespace PrintPOS;
 
 public static class JobPrinter
 {
-  public static byte[] RenderImage(Job job, byte[] imageBytes) =>
-    RenderImage(job, image: Bitmap.FromStream(new MemoryStream(imageBytes)) as Bitmap);
+  public static byte[] RenderImage(Job job, byte[] imageBytes)
+  {
+    using var stream = new MemoryStream(imageBytes);
+    using var image = Bitmap.FromStream(stream) as Bitmap;
+    return RenderImage(job, image);
+  }
 
   /// <summary>
   /// A null image yields a job without a bitmap, so only cut and drawer commands are produced,

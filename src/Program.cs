@@ -117,7 +117,6 @@ class Program
     var inputImagePath = inputImageExists ? Path.GetFullPath(inputPath!) : null;
 
     if ( 
-      (!inputImageExists || !openCashDrawer) &&
       string.IsNullOrEmpty(outputFilePath) &&
       string.IsNullOrEmpty(printerName) && 
       string.IsNullOrEmpty(tcpAddress))
@@ -171,9 +170,10 @@ class Program
   {
     if (printerName is not null)
     {
-      // The send result is only logged. This branch returns true whatever it is.
+      // A failed send throws, so a queued file is kept.
       var result = new RawPrinter(printerName).SendBytesToPrinter(outputBytes);
       Debug.WriteLine($"send {outputBytes.Length} raw bytes to {printerName}: {result}");
+      if (!result) throw new Exception($"sending to printer {printerName} failed");
       return true;
     }
     else if (tcpAddress is not null)

@@ -255,11 +255,15 @@ public class JobTests
   }
 
   [Fact]
-  public void QueuePrintsAndDeletesImagesButLeavesUnderscoreNames()
+  public void QueuePrintsAndDeletesImagesButLeavesUnderscoreNamesAndFailedSends()
   {
     var printer = "printpos-" + Guid.NewGuid();
     var queue = Directory.CreateDirectory(Path.Combine(Dir, "queue")).FullName;
     var waiting = Save(Picture(), "queue/_waiting.png");
+    var offlineQueue = Directory.CreateDirectory(Path.Combine(Dir, "offline")).FullName;
+    var failed = Save(Picture(), "offline/b.png");
+    // The stand-in can't write under a folder that doesn't exist, as an offline printer fails.
+    new Thread(() => Run("printQueue=" + offlineQueue, "printer=no-such-folder/" + printer)) { IsBackground = true }.Start();
     new Thread(() => Run("printQueue=" + queue, "printer=" + printer)) { IsBackground = true }.Start();
     Thread.Sleep(500);
     var printed = Path.Combine(queue, "a.png");
@@ -267,6 +271,8 @@ public class JobTests
     for (var i = 0; i < 100 && File.Exists(printed); ++i) Thread.Sleep(100);
     Assert.False(File.Exists(printed));
     Assert.True(File.Exists(waiting));
+    Assert.True(File.Exists(failed));
+    File.Move(failed, Path.Combine(offlineQueue, "_b.png"));
     using var image = Picture();
     Assert.Equal(JobPrinter.RenderImage(NewJob("epson"), image), File.ReadAllBytes(Path.Combine(Path.GetTempPath(), printer)));
   }
