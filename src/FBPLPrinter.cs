@@ -10,12 +10,12 @@ namespace PrintPOS
   /// <summary>
   /// Printer settings for FBPL
   /// </summary>
-  /// <param name="LabelWith">e.g. 29.6mm</param>
+  /// <param name="LabelWidth">e.g. 29.6mm</param>
   /// <param name="LabelHeight">e.g. 22.0mm</param>
   /// <param name="GapSize">e.g. 2.9mm</param>
   /// <param name="DetectMode">e.g. DETECT_G_GAP</param>
   record FBPLSettings(
-      string LabelWith,
+      string LabelWidth,
       string LabelHeight,
       string GapSize,
       string DetectMode);
