@@ -22,12 +22,12 @@ public static class JobPrinter
   {
     if (job is null) throw new ArgumentNullException(nameof(job));
 
-    var printer = job.PrinterType switch
+    IPOSPrinter printer = job.PrinterType switch
     {
-      "epson" => new EpsonPrinter() as IPOSPrinter,
-      "zebra" => new ZebraPrinter() as IPOSPrinter,
-      "fbpl" => new FBPLPrinter() as IPOSPrinter,
-      "brotherql" => new BrotherQLPrinter() as IPOSPrinter,
+      "epson" => new EpsonPrinter(),
+      "zebra" => new ZebraPrinter(),
+      "fbpl" => new FBPLPrinter(),
+      "brotherql" => new BrotherQLPrinter(),
       _ => throw new Exception("missing/unknown printer type in job, should be epson, zebra, fbpl or brotherql"),
     };
 
