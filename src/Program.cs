@@ -113,8 +113,8 @@ class Program
     }
 
     // File.Exists returns false for null, so leaving out input is allowed.
-    var inputImageExists = File.Exists(inputPath);
-    var inputImagePath = inputImageExists ? Path.GetFullPath(inputPath!) : null;
+    var inputFileExists = File.Exists(inputPath);
+    var fullInputPath = inputFileExists ? Path.GetFullPath(inputPath!) : null;
 
     if ( 
       string.IsNullOrEmpty(outputFilePath) &&
@@ -131,16 +131,16 @@ class Program
     byte[] outputBytes;
     // An existing file that is not .png or .jpg is sent as raw printer data. Rotation, threshold,
     // cut and drawer settings are not applied to it.
-    if (inputImageExists && !IsImagePath(inputImagePath!))
+    if (inputFileExists && !IsImagePath(fullInputPath!))
     {
-      Debug.WriteLine($"print raw {inputImagePath}");
-      outputBytes = File.ReadAllBytes(inputImagePath!);
+      Debug.WriteLine($"print raw {fullInputPath}");
+      outputBytes = File.ReadAllBytes(fullInputPath!);
     }
     else
     {
-      Debug.WriteLine(inputImageExists ? $"print image {inputImagePath}" : $"open cash drawer:{openCashDrawer}");
+      Debug.WriteLine(inputFileExists ? $"print image {fullInputPath}" : $"open cash drawer:{openCashDrawer}");
       // With no input, the job carries no image and only cut and drawer commands are rendered.
-      using var inputImage = inputImageExists ? Bitmap.FromFile(inputImagePath!) as Bitmap : null;
+      using var inputImage = inputFileExists ? Bitmap.FromFile(fullInputPath!) as Bitmap : null;
       outputBytes = JobPrinter.RenderImage(job, inputImage);
     }
 
