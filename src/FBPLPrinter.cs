@@ -62,9 +62,9 @@ namespace PrintPOS
       // twice.
       byte[] CodeEmit()
       {
-        var x = Encoding.UTF8.GetBytes(code.ToString());
+        var bytes = Encoding.UTF8.GetBytes(code.ToString());
         code.Clear();
-        return x;
+        return bytes;
       }
 
       UnitValue width = UnitValue.Mm(22M);
